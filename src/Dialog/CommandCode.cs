@@ -1,0 +1,15 @@
+namespace ClientUpdateTool.Dialog
+{
+    public enum CommandCode
+    {
+        Install,
+        Cancel,
+        Status,
+        Progress,
+        SizeToContent,
+        SetBusy,
+        SetWindowHandle,
+        SelectedCount,
+        Help
+    }
+}

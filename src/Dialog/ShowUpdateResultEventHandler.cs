@@ -1,0 +1,4 @@
+namespace ClientUpdateTool.Dialog
+{
+    internal delegate void ShowUpdateResultEventHandler(VUpdateStep updateStep, int updateStatus);
+}

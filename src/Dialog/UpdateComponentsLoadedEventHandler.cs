@@ -1,0 +1,6 @@
+using System.Collections.Generic;
+
+namespace ClientUpdateTool.Dialog
+{
+    internal delegate void UpdateComponentsLoadedEventHandler(ref List<VUpdateComponent> components);
+}

@@ -1,0 +1,7 @@
+namespace ClientUpdateTool
+{
+    interface IProgressHandlerFactory
+    {
+        ProgressHandler CreateProgressHandler(bool forUninstallation = false);
+    }
+}

@@ -1,0 +1,8 @@
+namespace ClientUpdateTool
+{
+    enum VRemoteArchitecture
+    {
+        x86,
+        x64
+    }
+}

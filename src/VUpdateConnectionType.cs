@@ -1,0 +1,8 @@
+namespace ClientUpdateTool
+{
+    public enum VUpdateConnectionType
+    {
+        USB,
+        IPv4,
+    }
+}
