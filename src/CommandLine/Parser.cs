@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Text;
 
-namespace CommandLine
+namespace ClientUpdateTool.CommandLine
 {
     /// <summary>
     /// Matches each argument exactly against a command's short or long name, then calls the

@@ -33,7 +33,7 @@ namespace ClientUpdateTool.Dialog
             Timer.Tick += OnTimerTick;
             Timer.Start();
 
-            var window = GetWindow(this);
+            var window = Window.GetWindow(this);
             if (DataContext is ClientUpdateDialogModel context && window != null)
             {
                 window.Closing += OnClosing;

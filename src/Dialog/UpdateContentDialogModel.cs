@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Threading;
-using ClientUpdateTool.Misc;
 using ClientUpdateTool.Properties;
 
 namespace ClientUpdateTool.Dialog

@@ -1,0 +1,7 @@
+namespace ClientUpdateTool
+{
+    static class UpdateErrorCode
+    {
+        public const int UP_GENERAL_OK = 0;
+    }
+}
