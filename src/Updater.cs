@@ -868,7 +868,7 @@ namespace ClientUpdateTool
 
 			FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(controlServerInDriverPath);
 			// releases before 2.6 are not able to install an updater application, because control server for start/stop is broken
-			if (versionInfo.FileMajorPart < 3 && versionInfo.FileMinorPart < 6)
+			if (versionInfo.FileMajorPart < 2 || (versionInfo.FileMajorPart == 2 && versionInfo.FileMinorPart < 6))
 			{
 				Logger.Error("ControlServer.exe in driver path is too old to update as updater app", "IsDriverPathValid");
 				errorCode = -13;

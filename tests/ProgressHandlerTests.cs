@@ -22,14 +22,14 @@ namespace ClientUpdateTool.Tests
         }
 
         [Fact]
-        public void WaitEndsWithTheLastStepsStatus()
+        public async Task WaitEndsWithTheLastStepsStatus()
         {
             var done = new ProgressHandler(false);
             Task<int> waiting = Task.Run(() => done.Wait(10000));
             Assert.Equal(0, done.UpdateCallback(50, VUpdateStep.FILE_TRANSFER, 0));
-            Assert.False(waiting.Wait(100));
+            Assert.NotSame(waiting, await Task.WhenAny(waiting, Task.Delay(100)));
             done.UpdateCallback(100, VUpdateStep.DONE, 0);
-            Assert.Equal(0, waiting.Result);
+            Assert.Equal(0, await waiting);
 
             var failed = new ProgressHandler(false);
             failed.UpdateCallback(30, VUpdateStep.ERROR_OCCURRED, Failure);
@@ -82,7 +82,7 @@ namespace ClientUpdateTool.Tests
         }
 
         [Fact]
-        public void DialogHandlerCancelAbortsTheUpdateAndEndsTheWait()
+        public async Task DialogHandlerCancelAbortsTheUpdateAndEndsTheWait()
         {
             var cancelSource = new CancellationTokenSource();
             var steps = new List<VUpdateStep>();
@@ -91,7 +91,7 @@ namespace ClientUpdateTool.Tests
 
             cancelSource.Cancel();
 
-            Assert.Equal(1, waiting.Result);
+            Assert.Equal(1, await waiting);
             Assert.Equal(Abort, handler.UpdateCallback(20, VUpdateStep.FILE_TRANSFER, 0));
             Assert.Equal(Abort, handler.GetInstallableComponentsCallback(100, 0, 0, null));
             Assert.Empty(steps);
