@@ -18,14 +18,7 @@ namespace Vector.VTP.Control
     {
         public VAppExecutableStartConfiguration(VAutostartMode autostartMode, string arguments, int startDelay)
         {
-            AutostartMode = autostartMode;
-            Arguments = arguments;
-            StartDelay = startDelay;
         }
-
-        public VAutostartMode AutostartMode { get; }
-        public string Arguments { get; }
-        public int StartDelay { get; }
     }
 
     public class VAppExecutableInformation
@@ -33,13 +26,9 @@ namespace Vector.VTP.Control
         public VAppExecutableInformation(string name, string fileName, VAppExecutableStartConfiguration startConfiguration)
         {
             Name = name;
-            FileName = fileName;
-            StartConfiguration = startConfiguration;
         }
 
         public string Name { get; }
-        public string FileName { get; }
-        public VAppExecutableStartConfiguration StartConfiguration { get; }
     }
 
     public class VtpApplicationSetupInfo
