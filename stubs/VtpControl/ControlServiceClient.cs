@@ -1,7 +1,6 @@
 // Stand-in for the device control-service library's client: it answers from the simulated device and
 // installs, starts and removes its applications. Progress is reported inside each call.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using Vector.VTP;
 
@@ -35,7 +34,7 @@ namespace Vector.VTP.Control
 
     class ControlServiceClient : IControlServiceClient
     {
-        SimulatedDevice mDevice;
+        readonly SimulatedDevice mDevice;
 
         public ControlServiceClient(SimulatedDevice device)
         {
@@ -44,29 +43,27 @@ namespace Vector.VTP.Control
 
         public VtpResult GetVtpVersionInformation(out Version vtpVersion, out Version releaseCandidateVersion)
         {
-            vtpVersion = mDevice?.VtpVersion;
-            releaseCandidateVersion = mDevice?.ReleaseCandidateVersion;
-            return mDevice != null ? VtpResult.Ok : VtpResult.NotConnected;
+            vtpVersion = mDevice.VtpVersion;
+            releaseCandidateVersion = mDevice.ReleaseCandidateVersion;
+            return VtpResult.Ok;
         }
 
         public VtpResult GetHardwareInformation(out uint serialNumber, out uint revision, out VHardwareType hardwareType)
         {
-            serialNumber = mDevice?.SerialNumber ?? 0;
-            revision = mDevice?.HwRevision ?? 0;
-            hardwareType = mDevice?.HardwareType ?? default(VHardwareType);
-            return mDevice != null ? VtpResult.Ok : VtpResult.NotConnected;
+            serialNumber = mDevice.SerialNumber;
+            revision = mDevice.HwRevision;
+            hardwareType = mDevice.HardwareType;
+            return VtpResult.Ok;
         }
 
         public VtpResult GetOperatingSystemInformation(out VOsInformation osInformation)
         {
-            osInformation = new VOsInformation { OsType = mDevice?.OsType };
-            return mDevice != null ? VtpResult.Ok : VtpResult.NotConnected;
+            osInformation = new VOsInformation { OsType = mDevice.OsType };
+            return VtpResult.Ok;
         }
 
         public VtpResult GetInstalledDrivers(ref string installedDrivers)
         {
-            if (mDevice == null)
-                return VtpResult.NotConnected;
             if (mDevice.InstalledDrivers == null)
                 return VtpResult.Failed;
             installedDrivers = mDevice.InstalledDrivers;
@@ -75,14 +72,12 @@ namespace Vector.VTP.Control
 
         public VtpResult GetHostName(out string hostName)
         {
-            hostName = mDevice?.HostName;
-            return mDevice != null ? VtpResult.Ok : VtpResult.NotConnected;
+            hostName = mDevice.HostName;
+            return VtpResult.Ok;
         }
 
         public VtpResult StartInstallAplication(VtpApplicationSetupInfo setupInfo, VAppInstallProgressHandler progressHandler)
         {
-            if (mDevice == null)
-                return VtpResult.NotConnected;
             foreach (string sourceFile in setupInfo.SourceFiles)
             {
                 if (!File.Exists(sourceFile))
@@ -95,15 +90,13 @@ namespace Vector.VTP.Control
 
         public VtpResult GetApplicationById(string applicationId, out IVtpApplication application)
         {
-            VtpApplication found = null;
-            bool exists = mDevice != null && mDevice.Applications.TryGetValue(applicationId, out found);
+            bool exists = mDevice.Applications.TryGetValue(applicationId, out VtpApplication found);
             application = found;
             return exists ? VtpResult.Ok : VtpResult.Failed;
         }
 
         public void Release()
         {
-            mDevice = null;
         }
     }
 
@@ -113,7 +106,6 @@ namespace Vector.VTP.Control
     public class VtpApplication : IVtpApplication
     {
         readonly SimulatedDevice mDevice;
-        readonly HashSet<string> mRunning = new HashSet<string>();
 
         internal VtpApplication(SimulatedDevice device, VtpApplicationSetupInfo setupInfo)
         {
@@ -125,23 +117,17 @@ namespace Vector.VTP.Control
 
         public VtpResult StopAll()
         {
-            mRunning.Clear();
             return VtpResult.Ok;
         }
 
         public VtpResult Start(string executableName, string arguments, out VAppProcessInformation processInformation)
         {
-            processInformation = new VAppProcessInformation();
-            if (!SetupInfo.Executables.Exists(e => e.Name == executableName))
-                return VtpResult.Failed;
-            mRunning.Add(executableName);
-            processInformation.IsRunning = true;
-            return VtpResult.Ok;
+            processInformation = new VAppProcessInformation { IsRunning = SetupInfo.Executables.Exists(e => e.Name == executableName) };
+            return processInformation.IsRunning ? VtpResult.Ok : VtpResult.Failed;
         }
 
         public VtpResult StartRemoteUninstall(VAppInstallProgressHandler progressHandler)
         {
-            mRunning.Clear();
             mDevice.Applications.Remove(SetupInfo.ApplicationId);
             progressHandler(100, VtpResult.Ok);
             return VtpResult.Ok;
