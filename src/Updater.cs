@@ -93,6 +93,14 @@ namespace ClientUpdateTool
 				return errorCode;
 			}
 
+			// A different device means the cached connection and installed updater no longer
+			// apply.
+			if (!this.ConnectionInfo.Equals(connectionInfo))
+			{
+				this.mConnectedToCs = false;
+				this.mUpdaterOfCurrentDriverPathInstalled = false;
+			}
+
 			this.ConnectionInfo = connectionInfo;
 			// Changing the driver path invalidates the installed-updater flag, because the updater
 			// on the device was built from the old path's control server.
@@ -239,7 +247,12 @@ namespace ClientUpdateTool
 			if (client != IntPtr.Zero)
 			{
 				if (UpdateResult.Succeeded(result))
+				{
+					// a client kept from an earlier listing is released before it is replaced
+					if (this.mUpdateClient != IntPtr.Zero)
+						InternalUpdateAPI.ReleaseUpdateClient(this.mUpdateClient);
 					this.mUpdateClient = client; // save for later update
+				}
 				else
 					InternalUpdateAPI.ReleaseUpdateClient(client);
 			}
@@ -434,6 +447,10 @@ namespace ClientUpdateTool
 				return false;
 			}
 
+			// objects of an earlier connection are released before they are replaced
+			if (mCsClient != null || mCsConnection != null)
+				Disconnect();
+
 			// On failure, objects created so far are released in reverse order of creation.
 			result = ControlAPI.CreateControlServiceConnection(connectionInfo, out mCsConnection);
 			if (!result.Succeeded)
@@ -448,6 +465,7 @@ namespace ClientUpdateTool
 			{
 				Logger.Error($"CreateControlServiceClient failed: 0x{(int)result:x}", "Connect");
 				mCsConnection.Release();
+				mCsConnection = null;
 				connectionInfo.Release();
 				return false;
 			}
@@ -833,6 +851,7 @@ namespace ClientUpdateTool
 				if (UpdateResult.Succeeded(uninstallResult))
 				{
 					Logger.Info("Uninstallation of the UpdaterApp succeeded.", "Uninstall");
+					mUpdaterOfCurrentDriverPathInstalled = false;
 				}
 				else
 				{

@@ -61,7 +61,10 @@ namespace ClientUpdateTool
 					return address;
 				}
 
-				return BitConverter.ToUInt32(System.Net.IPAddress.Parse(arg).GetAddressBytes(), 0);
+				System.Net.IPAddress ipAddress = System.Net.IPAddress.Parse(arg);
+				if (ipAddress.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork)
+					throw new FormatException($"{arg} is not an IPv4 address");
+				return BitConverter.ToUInt32(ipAddress.GetAddressBytes(), 0);
 			}
 			catch (Exception exc)
 			{

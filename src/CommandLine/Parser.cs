@@ -29,6 +29,7 @@ namespace ClientUpdateTool.CommandLine
         public string GetHelpText()
         {
             var cache = new Dictionary<Command, string>();
+            this.Indent = 0;
 
             foreach (var command in this.Commands)
             {

@@ -114,8 +114,9 @@ namespace ClientUpdateTool.Dialog {
 		public string InstallationSourcePath {
 			get => mInstallationSourcePath;
 			set {
+				value = value?.Trim(new char[] { '/', '\\', ' ' });
 				if (mInstallationSourcePath != value) {
-					mInstallationSourcePath = value.Trim(new char[] { '/', '\\', ' ' });
+					mInstallationSourcePath = value;
 					RaisePropertyChanged("InstallationSourcePath");
 					SelectedCount = 0;
 

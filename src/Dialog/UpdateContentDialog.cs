@@ -95,7 +95,7 @@ namespace ClientUpdateTool.Dialog {
 			string portName = $"VtpUpdate:{Process.GetCurrentProcess().Id}";
 			var serverProvider = new BinaryServerFormatterSinkProvider() { TypeFilterLevel = TypeFilterLevel.Full };
 			var clientProvider = new BinaryClientFormatterSinkProvider();
-			var properties = new Hashtable() { ["portName"] = portName };
+			var properties = new Hashtable() { ["portName"] = portName, ["authorizedGroup"] = UpdateContentLoader.GetCurrentAccountName() };
 			var channel = new IpcChannel(properties, clientProvider, serverProvider);
 			ChannelServices.RegisterChannel(channel, false);
 		}

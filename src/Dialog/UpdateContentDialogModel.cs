@@ -229,19 +229,33 @@ namespace ClientUpdateTool.Dialog
 
 		/// <summary>
 		/// The completion runs on the dispatcher after the action; clearing CurrentTask there
-		/// reports not busy and resets progress to zero. The token is only checked before the task
-		/// starts, so a task that has begun is not stopped by StartNew itself.
+		/// reports not busy and resets progress to zero, unless a newer task has replaced it. An
+		/// action that throws is logged and its message shown in place of the completion. The token
+		/// is only checked before the task starts, so a task that has begun is not stopped by
+		/// StartNew itself.
 		/// </summary>
 		private void StartAsyncTask( Action action, Action completion )
 		{
 			CurrentTask = Task.Factory.StartNew( () =>
 			{
-				action();
+				try
+				{
+					action();
+				}
+				catch ( Exception e )
+				{
+					Logger.Error( e, "StartAsyncTask" );
+					completion = () => RaiseStatusChanged( e.Message );
+				}
+				int? taskId = Task.CurrentId;
 				Dispatch( () =>
 				{
 					completion();
-					CurrentTask = null;
-					RaiseProgressChanged( 0 );
+					if ( CurrentTask?.Id == taskId )
+					{
+						CurrentTask = null;
+						RaiseProgressChanged( 0 );
+					}
 				} );
 			}, CancellationTokenSource.Token );
 		}
@@ -309,13 +323,16 @@ namespace ClientUpdateTool.Dialog
 			var components = new List<VUpdateComponent>(
 				UpdateComponentCollection.Where( c => c.Selected ).Select( c => c.VUpdateComponent ) );
 			RaiseStatusChanged( Properties.Resources.StatusTextInstallingSelectedItems );
+			int result = 0;
 			StartAsyncTask( () =>
 			{
-				// The final return value overwrites the last status the handler reported, but the
-				// last step is kept, and both are shown together.
-				LastUpdateStatus = Updater.StartCustomUpdate(Updater.ConnectionInfo, components );
+				result = Updater.StartCustomUpdate(Updater.ConnectionInfo, components );
 			}, () =>
 			{
+				// The final return value overwrites the last status the handler reported, once the
+				// handler's queued reports have run, but the last step is kept, and both are shown
+				// together.
+				LastUpdateStatus = result;
 				RaiseShowUpdateResult( LastUpdateStep, LastUpdateStatus );
 			} );
 		}

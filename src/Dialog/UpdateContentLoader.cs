@@ -54,6 +54,7 @@ namespace ClientUpdateTool.Dialog
                 Logger.Error(ex, "Dialog");
             }
             Instance.DialogModel.ContentDialog?.Terminate();
+            Instance.ContentProcess?.Dispose();
             return Instance.UpdateResult;
         }
 
@@ -78,7 +79,7 @@ namespace ClientUpdateTool.Dialog
         }
 
 
-        private static string GetCurrentAccountName()
+        internal static string GetCurrentAccountName()
         {
             using (var identity = WindowsIdentity.GetCurrent())
             {
@@ -141,6 +142,7 @@ namespace ClientUpdateTool.Dialog
                 return;
             }
 
+            ContentProcess?.Dispose();
             ContentProcess = new Process { StartInfo = { UseShellExecute = false, CreateNoWindow = true, FileName = ClientUpdateToolPath, Arguments = GetClientUpdateToolArguments(), RedirectStandardOutput = true, RedirectStandardError = true }};
             ContentProcess.OutputDataReceived += (sender, e) => { Console.WriteLine(e.Data); };
             ContentProcess.ErrorDataReceived += (sender, e) => { Console.WriteLine(e.Data); };
