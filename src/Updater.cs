@@ -68,8 +68,7 @@ namespace ClientUpdateTool
 
 		public ProgressHandler CreateProgressHandler(bool forUninstallation)
 		{
-			ProgressHandler progressHandler = new ProgressHandler(forUninstallation);
-			return progressHandler;
+			return new ProgressHandler(forUninstallation);
 		}
 
 		public int StartUpdaterViaCmd(string[] args)
@@ -660,8 +659,7 @@ namespace ClientUpdateTool
 				{
 					// wait for update to finish
 					// three timeout longer than the SClient Callback timeout of 20 minutes
-					int updateResult = mUpdateProgressHandler.Wait(3600000);
-					updateStatus = updateResult;
+					updateStatus = mUpdateProgressHandler.Wait(3600000);
 				}
 			}
 

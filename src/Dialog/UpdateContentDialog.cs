@@ -219,10 +219,9 @@ namespace ClientUpdateTool.Dialog {
 			// only components supported by the update controller are returned
 			var removedComponents = new List<VUpdateComponent>();
 			foreach (var component in components) {
-				VUpdateComponent c = component;
-				Version v = new Version(c.mNewVersion.mMajor, c.mNewVersion.mMinor, c.mNewVersion.mBuild, c.mNewVersion.mPatchlevel);
-				if (!HostDialog.IsComponentSupported(c.mName, v)) {
-					removedComponents.Add(c);
+				Version v = new Version(component.mNewVersion.mMajor, component.mNewVersion.mMinor, component.mNewVersion.mBuild, component.mNewVersion.mPatchlevel);
+				if (!HostDialog.IsComponentSupported(component.mName, v)) {
+					removedComponents.Add(component);
 				}
 			}
 
