@@ -329,15 +329,13 @@ namespace ClientUpdateTool
 							if (connected)
 							{
 								// retry a few times, sometimes not working right away
-								bool updaterUninstalled = true;
+								bool uninstallFailed = true;
 								for (int retries = 0; retries < 3; retries++)
 								{
 									if (UninstallUpdaterIfPresent())
 									{
 										Logger.Info("Uninstall Updater successfully", "Uninstall");
-										// False here means the uninstall worked; the flag is true
-										// only after all three attempts failed.
-										updaterUninstalled = false;
+										uninstallFailed = false;
 										break;
 									}
 
@@ -347,7 +345,7 @@ namespace ClientUpdateTool
 
 								// only fail installation for wrong update result if uninstall of updater
 								// and its VtpControlServer sub-process was succesfull
-								if(updaterUninstalled)
+								if(uninstallFailed)
 								{
 									Logger.Error("Abandon trying to uninstall the updater app and finish.", "Uninstall");
 									// A failed update keeps its own error code; only a successful
@@ -513,18 +511,18 @@ namespace ClientUpdateTool
 		/// </summary>
 		private bool IsVtpUpdatePossible(bool isCustomUpdate)
 		{
-			bool couldUpdateVtpDevice = true;
+			bool includesControlServer = true;
 			
 			// check if control server is part of update
 			// otherwise vtp update should be fine
 			if (isCustomUpdate)
 			{
-				couldUpdateVtpDevice = false;
+				includesControlServer = false;
 				foreach (VUpdateComponent comp in mSelectedDrivers)
 				{
 					if (comp.mName == "VTP Control Server")
 					{
-						couldUpdateVtpDevice = true;
+						includesControlServer = true;
 						break;
 					}
 				}
@@ -539,7 +537,7 @@ namespace ClientUpdateTool
 				return false;
 			}
 
-			if (couldUpdateVtpDevice)
+			if (includesControlServer)
 			{
 				VtpResult result;
 				Version deviceVtpVersion;

@@ -79,7 +79,7 @@ namespace ClientUpdateTool
 			bool showHelp = false;
 			// Counts USB options; an odd count means only one of type and index was given. Giving
 			// one option twice also makes the count even.
-			int bothUsbArgs = 0;
+			int usbArgCount = 0;
 			List<Command> commands = new List<Command>
 			{
 				new Command {
@@ -108,7 +108,7 @@ namespace ClientUpdateTool
 					{
 						mUpdater.ConnectionInfo.mUsbHwType = ConvertToUint32(arg);
 						mUpdater.ConnectionInfo.mConnectionType = VUpdateConnectionType.USB;
-						bothUsbArgs++;
+						usbArgCount++;
 					}
 				},
 				new Command {
@@ -120,7 +120,7 @@ namespace ClientUpdateTool
 					{
 						mUpdater.ConnectionInfo.mUsbHwIndex = ConvertToUint32(arg);
 						mUpdater.ConnectionInfo.mConnectionType = VUpdateConnectionType.USB;
-						bothUsbArgs++;
+						usbArgCount++;
 					}
 				},
 				new Command {
@@ -181,7 +181,7 @@ namespace ClientUpdateTool
 			// it is also caught here.
 			if (string.IsNullOrEmpty(mUpdater.VtpDriversPath)
 			|| (mUpdater.ConnectionInfo.mConnectionType == VUpdateConnectionType.IPv4 && mUpdater.ConnectionInfo.mIpV4Address == 0)
-			|| (mUpdater.ConnectionInfo.mConnectionType == VUpdateConnectionType.USB  && (bothUsbArgs % 2) == 1))
+			|| (mUpdater.ConnectionInfo.mConnectionType == VUpdateConnectionType.USB  && (usbArgCount % 2) == 1))
 			{
 				Logger.Error("missing arguments, connection and path are necessary", "Parse");
 				Console.WriteLine("missing arguments, connection and path are necessary");

@@ -123,8 +123,8 @@ namespace ClientUpdateTool.Dialog
                 DialogModel.ContentDialog = null;
             }
 
-            var updateToolDir = GetExecutingAssemblyFilePath();
-            var updateToolFileName = Path.GetFileName(updateToolDir) ?? string.Empty;
+            var updateToolFilePath = GetExecutingAssemblyFilePath();
+            var updateToolFileName = Path.GetFileName(updateToolFilePath) ?? string.Empty;
             ClientUpdateToolPath = Path.Combine(DialogModel.InstallationSourcePath, "VtpUpdate", updateToolFileName);
 
             var hasValidUpdateTool = false;
